@@ -254,7 +254,7 @@ public static class GiftBridge {
                 } finally {
                     stop.Cancel();
                     // Waits for the watcher before the process and the token source are disposed.
-                    watch.GetAwaiter().GetResult();
+                    await watch.ConfigureAwait(false);
                 }
             }
         } finally {
