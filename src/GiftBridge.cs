@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -13,7 +14,7 @@ public static class GiftBridge {
     private static readonly Encoding Utf8 = new UTF8Encoding(false);
     private const int MaxFrame = 1048576;
 
-    private static object Field(System.Collections.Generic.IDictionary<string, object> fields, string key) {
+    private static object Field(IDictionary<string, object> fields, string key) {
         object value;
         return fields == null || !fields.TryGetValue(key, out value) ? null : value;
     }
@@ -36,11 +37,10 @@ public static class GiftBridge {
 
     public static void HandleFrame(string json, string giftName, Action<string> log,
             Action<int> enqueue) {
-        System.Collections.Generic.IDictionary<string, object> envelope;
+        IDictionary<string, object> envelope;
         try {
             var serializer = new JavaScriptSerializer { MaxJsonLength = MaxFrame };
-            envelope = serializer.DeserializeObject(json)
-                as System.Collections.Generic.IDictionary<string, object>;
+            envelope = serializer.DeserializeObject(json) as IDictionary<string, object>;
         } catch (ArgumentException) {
             log("Ignored malformed JSON frame");
             return;
@@ -50,12 +50,9 @@ public static class GiftBridge {
         }
         if (Text(Field(envelope, "event")) != "gift") return;
 
-        var data = Field(envelope, "data")
-            as System.Collections.Generic.IDictionary<string, object>;
-        var details = Field(data, "giftDetails")
-            as System.Collections.Generic.IDictionary<string, object>;
-        var user = Field(data, "user")
-            as System.Collections.Generic.IDictionary<string, object>;
+        var data = Field(envelope, "data") as IDictionary<string, object>;
+        var details = Field(data, "giftDetails") as IDictionary<string, object>;
+        var user = Field(data, "user") as IDictionary<string, object>;
         string gift = Text(Field(data, "giftName"));
         if (gift.Length == 0) gift = Text(Field(details, "giftName"));
         string actor = Text(Field(user, "nickname"));
